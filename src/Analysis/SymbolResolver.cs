@@ -69,6 +69,14 @@ public sealed class SymbolResolver
   }
 
   /// <summary>
+  /// Resolves an object by kind and name against the whole symbol table.
+  /// </summary>
+  /// <param name="kind">Object kind.</param>
+  /// <param name="name">Object name (case-insensitive).</param>
+  /// <returns>The matching object, or <c>null</c>.</returns>
+  public AlObject? ResolveByName(AlObjectKind kind, string name) => _symbols.ResolveByName(kind, name);
+
+  /// <summary>
   /// Resolves an event subscriber attribute to the target object and procedure.
   /// </summary>
   /// <param name="attr">The parsed event subscriber attribute.</param>

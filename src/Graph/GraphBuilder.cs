@@ -532,11 +532,11 @@ public sealed class GraphBuilder
         {
             TableObject table => table,
             TableExtensionObject ext when !string.IsNullOrEmpty(ext.ExtendsTable) =>
-                _symbols.ResolveByName(AlObjectKind.Table, ext.ExtendsTable),
+                _resolver.ResolveByName(AlObjectKind.Table, ext.ExtendsTable),
             PageObject page when page.SourceTable is not null =>
-                _symbols.ResolveByName(AlObjectKind.Table, page.SourceTable),
+                _resolver.ResolveByName(AlObjectKind.Table, page.SourceTable),
             ReportObject report when report.SourceTable is not null =>
-                _symbols.ResolveByName(AlObjectKind.Table, report.SourceTable),
+                _resolver.ResolveByName(AlObjectKind.Table, report.SourceTable),
             _ => null
         };
 
@@ -551,7 +551,7 @@ public sealed class GraphBuilder
         // A missing target name or an unresolved target is skipped, so an extension of an object
         // outside the symbol table has no EXTENDS edge.
         if (string.IsNullOrEmpty(targetName)) return;
-        var target = _symbols.ResolveByName(targetKind, targetName);
+        var target = _resolver.ResolveByName(targetKind, targetName);
         if (target is null) return;
 
         edges.Add(Edge(fromId, ObjectNodeId(target), "EXTENDS"));
@@ -560,7 +560,7 @@ public sealed class GraphBuilder
     private void BuildUsesTableEdge(string fromId, string tableName, List<GraphEdge> edges)
     {
         // Lookup is by table name only. If the name doesn't resolve, no edge is added.
-        var table = _symbols.ResolveByName(AlObjectKind.Table, tableName);
+        var table = _resolver.ResolveByName(AlObjectKind.Table, tableName);
         if (table is null) return;
         edges.Add(Edge(fromId, ObjectNodeId(table), "USES_TABLE"));
     }
