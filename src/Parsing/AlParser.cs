@@ -179,6 +179,9 @@ public sealed class AlParser
         string name = ReadObjectName();
 
         var obj = new CodeunitObject { ObjectId = id, Name = name, StartLine = startLine };
+        // 'implements "I1", "I2"' stands between the name and the body.
+        if (ConsumeIfPresent(TokenType.Implements))
+            while (!Check(TokenType.LBrace) && !IsAtEnd()) Advance();
         Consume(TokenType.LBrace);
         while (!Check(TokenType.RBrace) && !IsAtEnd())
         {
@@ -730,13 +733,10 @@ public sealed class AlParser
             Advance();
         }
         // 'Record Customer' — bare identifier sub-type: any Identifier token in sub-type position
-        // AL allows unquoted table names. Excludes: ':', ';', ',', ')' (param/field separators),
-        // '}' and '{' (block delimiters).
+        // AL allows unquoted table names, usually followed by ';', ',' or ')'. Excludes an
+        // identifier followed by ':' (the next declaration) or by '}' and '{' (block delimiters).
         else if (Check(TokenType.Identifier)
                  && PeekType(1) != TokenType.Colon       // 'Amount: Decimal' — next is the type
-                 && PeekType(1) != TokenType.Semicolon   // 'x: Record Customer;'
-                 && PeekType(1) != TokenType.Comma       // 'x: Record Customer, ...'
-                 && PeekType(1) != TokenType.RParen
                  && PeekType(1) != TokenType.RBrace
                  && PeekType(1) != TokenType.LBrace
                  && IsObjectReferenceType(typeRef.TypeName))  // only for Record/Codeunit/Page/Report etc.
@@ -789,13 +789,13 @@ public sealed class AlParser
         var accesses = new List<AlFieldAccess>();
 
         Consume(TokenType.Begin);
-        // Starts at 1 for the begin just consumed; 'case ... end' also decrements depth, so a case
-        // statement can end the walk at its own 'end'.
+        // Starts at 1 for the begin just consumed; 'case' opens a level too, since it closes with
+        // its own 'end'.
         int depth = 1;
 
         while (!IsAtEnd() && depth > 0)
         {
-            if (Check(TokenType.Begin))  { depth++; Advance(); continue; }
+            if (Check(TokenType.Begin) || Check(TokenType.Case)) { depth++; Advance(); continue; }
             // The semicolon after the outermost end is consumed here so the caller sees the next
             // member directly.
             if (Check(TokenType.End))    { depth--; if (depth == 0) { Advance(); ConsumeIfPresent(TokenType.Semicolon); break; } Advance(); continue; }
@@ -929,6 +929,9 @@ public sealed class AlParser
 
         // Skip identifier
         Advance();
+
+        // A section such as layout { ... } or dataset { ... } is skipped whole.
+        if (Check(TokenType.LBrace)) { SkipBlock(); return; }
 
         // Optional = or :=
         if (Check(TokenType.Equals) || Check(TokenType.Assign))
