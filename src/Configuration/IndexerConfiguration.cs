@@ -32,3 +32,33 @@ public sealed class IndexerConfiguration
   /// <summary>Neo4j connection settings.</summary>
   public Neo4jConfiguration Neo4j { get; set; } = new();
 }
+
+/// <summary>
+/// One configured source: an AL folder or a folder of .app packages.
+/// </summary>
+public sealed class SourceEntry
+{
+  /// <summary>Folder path.</summary>
+  public string Path { get; set; } = string.Empty;
+
+  /// <summary>What the folder holds.</summary>
+  public SourceKind Kind { get; set; }
+
+  /// <summary>Marks sources that are not the workspace's own code.</summary>
+  public bool IsExternal { get; set; }
+}
+
+/// <summary>
+/// Neo4j connection settings.
+/// </summary>
+public sealed class Neo4jConfiguration
+{
+  /// <summary>Bolt URI of the server.</summary>
+  public string Uri { get; set; } = string.Empty;
+
+  /// <summary>User name.</summary>
+  public string Username { get; set; } = string.Empty;
+
+  /// <summary>Password.</summary>
+  public string Password { get; set; } = string.Empty;
+}

@@ -73,3 +73,31 @@ public static class RelationshipTypes
   /// <summary>Object or Page Extension belongs to an Extension or app package.</summary>
   public const string BelongsTo = "BELONGS_TO";
 }
+
+/// <summary>
+/// A node to be written to the graph, keyed by NodeId under one label.
+/// </summary>
+public sealed class GraphNode
+{
+  /// <summary>Node label, one of <see cref="NodeLabels"/>.</summary>
+  public string Label { get; set; } = string.Empty;
+  /// <summary>Unique node id, e.g. "Table:18:Customer".</summary>
+  public string NodeId { get; set; } = string.Empty;
+  /// <summary>Node properties; null values are left out when written.</summary>
+  public Dictionary<string, object?> Properties { get; set; } = [];
+}
+
+/// <summary>
+/// A relationship between two nodes, given by their node ids.
+/// </summary>
+public sealed class GraphEdge
+{
+  /// <summary>Node id of the start node.</summary>
+  public string FromNodeId { get; set; } = string.Empty;
+  /// <summary>Node id of the end node.</summary>
+  public string ToNodeId { get; set; } = string.Empty;
+  /// <summary>Relationship type, one of <see cref="RelationshipTypes"/>.</summary>
+  public string Type { get; set; } = string.Empty;
+  /// <summary>Relationship properties; empty unless the builder sets some.</summary>
+  public Dictionary<string, object?> Properties { get; set; } = [];
+}
