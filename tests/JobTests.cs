@@ -136,7 +136,6 @@ public sealed class JobTests
         var nodes = (await h.QueryAsync("MATCH (n) RETURN n.nodeId AS id")).Count(id => id != "");
         var edges = (await h.QueryAsync("MATCH (a)-[r]->(b) RETURN a.nodeId AS id")).Count;
         Assert.Equal((nodes, edges), sqlite.GetCounts());
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
     }
 
     [Fact]

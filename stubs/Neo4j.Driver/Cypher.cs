@@ -269,27 +269,28 @@ internal sealed class Cypher
     private Row Create(Pattern pattern, Row row)
     {
         var result = new Row(row);
-        var values = pattern.Nodes.Select(n => Evaluate(n.Properties, row))
-            .Concat(pattern.Rels.Select(r => Evaluate(r.Properties, row)));
-        if (values.SelectMany(v => v).FirstOrDefault(p => p.Value is null) is { Key: not null } missing)
+        var nodeValues = pattern.Nodes.Select(n => Evaluate(n.Properties, row)).ToList();
+        var relValues = pattern.Rels.Select(r => Evaluate(r.Properties, row)).ToList();
+        if (nodeValues.Concat(relValues).SelectMany(v => v).FirstOrDefault(p => p.Value is null) is { Key: not null } missing)
             throw new InvalidOperationException($"Cannot merge the following node because of null property value for '{missing.Key}'");
 
-        foreach (var np in pattern.Nodes.Where(n => !result.ContainsKey(n.Variable)))
-            result[np.Variable] = Fill(_graph.CreateNode(np.Labels), np.Properties, row);
+        for (var i = 0; i < pattern.Nodes.Count; i++)
+            if (!result.ContainsKey(pattern.Nodes[i].Variable))
+                result[pattern.Nodes[i].Variable] = Fill(_graph.CreateNode(pattern.Nodes[i].Labels), nodeValues[i]);
         for (var i = 0; i < pattern.Rels.Count; i++)
         {
             var rp = pattern.Rels[i];
             if (rp.Type is null) throw new InvalidOperationException("A relationship to MERGE needs a type");
             var (start, end) = (pattern.Nodes[i].Variable, pattern.Nodes[i + 1].Variable);
             if (rp.Direction < 0) (start, end) = (end, start);
-            result[rp.Variable] = Fill(_graph.CreateRelationship(rp.Type, (Node)result[start]!, (Node)result[end]!), rp.Properties, row);
+            result[rp.Variable] = Fill(_graph.CreateRelationship(rp.Type, (Node)result[start]!, (Node)result[end]!), relValues[i]);
         }
         return result;
     }
 
-    private Entity Fill(Entity entity, List<(string Key, Func<Row, object?> Eval)> properties, Row row)
+    private Entity Fill(Entity entity, List<(string Key, object? Value)> values)
     {
-        foreach (var (key, value) in Evaluate(properties, row)) _graph.Set(entity, key, value);
+        foreach (var (key, value) in values) _graph.Set(entity, key, value);
         return entity;
     }
 
