@@ -52,7 +52,7 @@ public sealed class SqliteRepository : IGraphRepository
             {
                 var props = WithoutNulls(n.Properties);
                 props["nodeId"] = n.NodeId;
-                return new object?[] { n.NodeId, n.Label, JsonSerializer.Serialize(props) };
+                return new[] { n.NodeId, n.Label, JsonSerializer.Serialize(props) };
             }),
             "$nodeId", "$label", "$props");
     }
@@ -68,7 +68,7 @@ public sealed class SqliteRepository : IGraphRepository
             ON CONFLICT (from_id, to_id, type) DO UPDATE SET
                 properties = json_patch(edges.properties, excluded.properties)
             """,
-            edges.Select(e => new object?[] { e.FromNodeId, e.ToNodeId, e.Type, JsonSerializer.Serialize(WithoutNulls(e.Properties)) }),
+            edges.Select(e => new[] { e.FromNodeId, e.ToNodeId, e.Type, JsonSerializer.Serialize(WithoutNulls(e.Properties)) }),
             "$fromId", "$toId", "$type", "$props");
     }
 
@@ -106,7 +106,7 @@ public sealed class SqliteRepository : IGraphRepository
     }
 
     /// <summary>Runs one statement per row, all in one transaction.</summary>
-    private async Task WriteBatchAsync(string sql, IEnumerable<object?[]> rows, params string[] names)
+    private async Task WriteBatchAsync(string sql, IEnumerable<string[]> rows, params string[] names)
     {
         using var transaction = _connection.BeginTransaction();
         using var command = _connection.CreateCommand();
@@ -115,7 +115,7 @@ public sealed class SqliteRepository : IGraphRepository
         var parameters = names.Select(n => command.Parameters.Add(n, SqliteType.Text)).ToArray();
         foreach (var row in rows)
         {
-            for (var i = 0; i < row.Length; i++) parameters[i].Value = row[i] ?? DBNull.Value;
+            for (var i = 0; i < row.Length; i++) parameters[i].Value = row[i];
             await command.ExecuteNonQueryAsync();
         }
         await transaction.CommitAsync();
