@@ -87,7 +87,8 @@ public sealed class GraphBuilderTests
         const string calc = "Codeunit:50113:Bonus Calc";
         const string handle = "Codeunit:50114:Bonus Subscriber:P:HandleCalc";
 
-        Assert.Equal([calc + ":P:Calculate -> Table:50100:Loyalty Customer:P:AddPoints", calc + ":P:Calculate -> " + calc + ":P:OnAfterCalculate"],
+        Assert.Equal(["Page:50103:Loyalty Card:T:OnOpenPage -> Table:50100:Loyalty Customer:P:AddPoints",
+             calc + ":P:Calculate -> Table:50100:Loyalty Customer:P:AddPoints", calc + ":P:Calculate -> " + calc + ":P:OnAfterCalculate"],
             Edges(edges, "CALLS"));
         Assert.Equal([handle + " -> Page:50103:Loyalty Card", handle + " -> Page:50103:Loyalty Card"], Edges(edges, "USES_PAGE"));
         Assert.Equal("Run", edges.Last(e => e.Type == "USES_PAGE").Properties["method"]);

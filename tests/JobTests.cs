@@ -34,6 +34,7 @@ public sealed class JobTests
         Assert.Contains($"{Page}:T:OnOpenPage -> {Table}:F:Points", await h.EdgesAsync("READS"));
         Assert.Contains($"Codeunit:50114:Bonus Subscriber:P:HandleCalc -> {Table}:F:Points", await h.EdgesAsync("MODIFIES"));
         Assert.Contains("Codeunit:50113:Bonus Calc:P:Calculate -> Codeunit:50113:Bonus Calc:P:OnAfterCalculate", await h.EdgesAsync("CALLS"));
+        Assert.Contains($"{Page}:T:OnOpenPage -> {Table}:P:AddPoints", await h.EdgesAsync("CALLS"));
         Assert.Contains($"TableExtension:50101:Loyalty Cust Ext -> {Table}", await h.EdgesAsync("EXTENDS"));
         Assert.Contains("Codeunit:50114:Bonus Subscriber:P:HandleCalc -> Codeunit:50113:Bonus Calc:P:OnAfterCalculate", await h.EdgesAsync("SUBSCRIBES_TO"));
         foreach (var type in new[] { "BELONGS_TO", "HAS_FIELD", "HAS_PROCEDURE", "HAS_TRIGGER", "USES_CODEUNIT", "USES_PAGE", "PUBLISHES" })
@@ -112,7 +113,7 @@ public sealed class JobTests
         Assert.Contains("PARSING SUMMARY", log.Lines);
         Assert.Contains("  Objects total:   5", log.Lines);
         Assert.Contains("GRAPH SUMMARY", log.Lines);
-        Assert.Contains("  Total nodes: 15  Total edges: 27", log.Lines);
+        Assert.Contains("  Total nodes: 15  Total edges: 28", log.Lines);
         Assert.Contains("EVENT SUBSCRIBERS (1)", log.Lines);
         Assert.Contains("  HandleCalc → Codeunit::Bonus Calc.OnAfterCalculate", log.Lines);
         Assert.Contains("EVENT PUBLISHERS (1)", log.Lines);

@@ -87,7 +87,7 @@ public sealed class ParserTests
     public void SectionBlocksAreSkippedWholeAndWhatFollowsIsParsed()
     {
         var page = Single<PageObject>(Sample.Page);
-        Assert.Equal(("Loyalty Customer", 9), (page.SourceTable, page.EndLine));
+        Assert.Equal(("Loyalty Customer", 10), (page.SourceTable, page.EndLine));
         Assert.Equal(("Rec", "Points"), (page.Triggers[0].FieldAccesses[0].Receiver, page.Triggers[0].FieldAccesses[0].FieldName));
 
         var file = Parse("""

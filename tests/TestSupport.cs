@@ -171,6 +171,7 @@ public static class Sample
             trigger OnOpenPage()
             begin
                 if Rec.Points > 100 then Message('Gold');
+                Rec.AddPoints(10);
             end;
         }
         """;

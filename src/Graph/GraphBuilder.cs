@@ -395,6 +395,9 @@ public sealed class GraphBuilder
                 varLookup.TryAdd(v.Name, _resolver.ResolveTypeRef(v.DataType));
         }
 
+        // Inject Rec/xRec from triggers implicit record
+        InjectImplicitRecordVars(parentObj, varLookup);
+
         foreach (var call in calls)
         {
             // A call with no receiver is matched only against procedures of the enclosing object.
