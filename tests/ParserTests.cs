@@ -112,11 +112,18 @@ public sealed class ParserTests
             {
                 procedure Calculate() begin end;
             }
+            tableextension 50123 "Bonus Ext" extends Bonus
+            {
+                fields { modify(Code) { Caption = 'Bonus code'; } field(50100; Extra; Integer) { } }
+                trigger OnAfterModify() begin end;
+            }
             """);
 
         Assert.Equal(["OnPreReport", "OnBeforeOpen", "OnInsert"], file.Objects.Take(3).Select(o => Assert.Single(o.Triggers).Name));
         Assert.Equal("Check", Assert.Single(file.Objects[2].Procedures).Name);
         Assert.Equal(("Bonus Calc", "Calculate"), (file.Objects[3].Name, Assert.Single(file.Objects[3].Procedures).Name));
+        var ext = Assert.IsType<TableExtensionObject>(file.Objects[4]);
+        Assert.Equal(("Extra", "OnAfterModify"), (Assert.Single(ext.Fields).Name, Assert.Single(ext.Triggers).Name));
     }
 
     [Fact]
@@ -141,15 +148,14 @@ public sealed class ParserTests
     }
 
     [Fact]
-    public void CaseStatementDoesNotEndTheBody()
+    public void CaseStatementAndNamedReturnValueDoNotEndTheBody()
     {
         var proc = Single<CodeunitObject>("""
             codeunit 50140 Bonus
             {
-                procedure Sum(): Integer
+                procedure Sum() Result: Integer
                 var
                     Bonus: Record Bonus;
-                    Result: Integer;
                 begin
                     repeat
                         case Bonus.Code of
@@ -164,6 +170,7 @@ public sealed class ParserTests
 
         // EndLine is where the walk stops: the token after the procedure's own 'end;'.
         Assert.Equal(("Next", proc[1].StartLine), (Assert.Single(proc[0].Calls).MethodName, proc[0].EndLine));
-        Assert.Equal("After", proc[1].Name);
+        Assert.Equal(["Sum", "After"], proc.Select(p => p.Name));
+        Assert.Equal("Bonus", Assert.Single(proc[0].Variables).Name);
     }
 }

@@ -334,6 +334,9 @@ public sealed class AlParser
         {
             if (Check(TokenType.Field))
                 fields.Add(ParseFieldDeclaration());
+            // A table extension's modify(...) { ... } has a property block of its own.
+            else if (Check(TokenType.LBrace))
+                SkipBlock();
             else
                 Advance(); // skip unexpected
         }
@@ -481,7 +484,9 @@ public sealed class AlParser
         if (Check(TokenType.LParen))
             proc.Parameters.AddRange(ParseParameterList());
 
-        // Return type
+        // Return type, which may be named: 'procedure Total() Result: Integer'
+        if ((Check(TokenType.Identifier) || Check(TokenType.StringLiteral)) && PeekType(1) == TokenType.Colon)
+            Advance();
         if (Check(TokenType.Colon))
         {
             Advance();
