@@ -162,6 +162,7 @@ public sealed class Neo4jRepository : IGraphRepository
                 {
                     _logger.LogWarning(ex, "Failed to upsert {Count} edges {Rel} ({From}→{To})",
                         chunk.Count, relType, fromLabel, toLabel);
+                    throw;
                 }
                 finally { await session.DisposeAsync(); }
             }
