@@ -72,7 +72,7 @@ public sealed class ParserTests
             enumextension 50111 "Tier Ext" extends Tier { value(5; Gold) { } }
             reportextension 50112 "Rep Ext" extends "Bonus Report" { }
             interface "IPoints Calculator" { procedure Calculate(): Integer; }
-            enum 50115 Tier { value(0; None) { } }
+            enum 50115 Tier implements "ITier" { value(0; None) { } value(1; Page) { } }
             """);
 
         Assert.Equal("Loyalty Card", Assert.IsType<PageExtensionObject>(file.Objects[0]).ExtendsPage);
@@ -80,7 +80,7 @@ public sealed class ParserTests
         Assert.Equal("Bonus Report", Assert.IsType<ReportExtensionObject>(file.Objects[2]).ExtendsReport);
         var iface = Assert.IsType<InterfaceObject>(file.Objects[3]);
         Assert.Equal((0, "Calculate"), (iface.ObjectId, Assert.Single(iface.Procedures).Name));
-        Assert.Equal((50115, "Tier"), (file.Objects[4].ObjectId, file.Objects[4].Name));
+        Assert.Equal((50115, "Tier"), (Assert.IsType<EnumObject>(file.Objects[^1]).ObjectId, file.Objects[^1].Name));
     }
 
     [Fact]

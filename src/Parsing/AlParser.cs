@@ -263,6 +263,8 @@ public sealed class AlParser
         string name = ReadObjectName();
 
         var obj = new EnumObject { ObjectId = id, Name = name, StartLine = startLine };
+        if (ConsumeIfPresent(TokenType.Implements))
+            while (!Check(TokenType.LBrace) && !IsAtEnd()) Advance();
         // Enum values are not extracted; only the header and line range are recorded.
         SkipBlock();
         obj.EndLine = Current().Line;
