@@ -179,9 +179,7 @@ public sealed class AlParser
         string name = ReadObjectName();
 
         var obj = new CodeunitObject { ObjectId = id, Name = name, StartLine = startLine };
-        // 'implements "I1", "I2"' stands between the name and the body.
-        if (ConsumeIfPresent(TokenType.Implements))
-            while (!Check(TokenType.LBrace) && !IsAtEnd()) Advance();
+        SkipImplementsClause();
         Consume(TokenType.LBrace);
         while (!Check(TokenType.RBrace) && !IsAtEnd())
         {
@@ -263,8 +261,7 @@ public sealed class AlParser
         string name = ReadObjectName();
 
         var obj = new EnumObject { ObjectId = id, Name = name, StartLine = startLine };
-        if (ConsumeIfPresent(TokenType.Implements))
-            while (!Check(TokenType.LBrace) && !IsAtEnd()) Advance();
+        SkipImplementsClause();
         // Enum values are not extracted; only the header and line range are recorded.
         SkipBlock();
         obj.EndLine = Current().Line;
@@ -889,6 +886,13 @@ public sealed class AlParser
             return val;
         }
         return string.Empty;
+    }
+
+    private void SkipImplementsClause()
+    {
+        // 'implements "I1", "I2"' stands between a codeunit's or enum's name and its body.
+        if (ConsumeIfPresent(TokenType.Implements))
+            while (!Check(TokenType.LBrace) && !IsAtEnd()) Advance();
     }
 
     private string ReadExtendsClause()
