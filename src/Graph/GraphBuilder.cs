@@ -92,7 +92,7 @@ public sealed class GraphBuilder
             }
         });
 
-        // BELONGS_TO: every objektum köthető a saját csomagjához
+        // BELONGS_TO: every object is linked to its own package
         if (!string.IsNullOrEmpty(sourceFile.ExtensionId))
             edges.Add(Edge(nodeId, AppPackageNodeId(sourceFile.ExtensionId), "BELONGS_TO"));
 

@@ -52,8 +52,8 @@ public sealed class DualWriteRepository : IGraphRepository
     public async Task UpsertEdgesAsync(IReadOnlyList<GraphEdge> edges)
     {
         await _neo4j.UpsertEdgesAsync(edges);
-        // Neo4j skips failed edge chunks with only a warning, so SQLite can hold edges Neo4j
-        // lacks, which is why counts are logged.
+        // A failed Neo4j edge chunk throws before SQLite is written; the counts are logged so the
+        // two stores can be compared.
         await _sqlite.UpsertEdgesAsync(edges);
         var (n, e) = _sqlite.GetCounts();
         _logger.LogInformation("DualWrite — SQLite: {N} nodes, {E} edges. Verify Neo4j matches in Browser.", n, e);

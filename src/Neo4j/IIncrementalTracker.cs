@@ -11,7 +11,7 @@ public interface IIncrementalTracker
 
   /// <summary>Creates or updates the hash record for a file in Neo4j.</summary>
   /// <param name="filePath">Absolute file path.</param>
-  /// <param name="sha256Hex">SHA-256 digest (lower-case hex).</param>
+  /// <param name="sha256Hex">SHA-256 digest (upper-case hex).</param>
   /// <param name="extensionId">Optional app id grouping node.</param>
   Task UpsertFileHashAsync(string filePath, string sha256Hex, string? extensionId = null);
 
