@@ -366,10 +366,10 @@ public sealed class AlIndexer
             Directory.CreateDirectory(packageDir);
         }
 
-        var changedFiles = new List<AlSourceFile>(alFiles.Count);
+        var parsedFiles = new List<AlSourceFile>(alFiles.Count);
         foreach (var (fileName, source) in alFiles)
         {
-            string vPath;
+            string filePath;
 
             if (packageDir is not null)
             {
@@ -382,7 +382,7 @@ public sealed class AlIndexer
                 if (!IsWithinFolder(packageDir, extractedFullPath))
                 {
                     _logger.LogDebug("Skipping extraction of entry outside package folder: {Entry}", fileName);
-                    vPath = $"{appPath}!{fileName}";
+                    filePath = $"{appPath}!{fileName}";
                 }
                 else
                 try
@@ -394,35 +394,34 @@ public sealed class AlIndexer
                         File.SetAttributes(extractedFullPath, FileAttributes.Normal);
                     File.WriteAllText(extractedFullPath, source, System.Text.Encoding.UTF8);
                     File.SetAttributes(extractedFullPath, FileAttributes.ReadOnly);
-                    vPath = extractedFullPath;
+                    filePath = extractedFullPath;
                 }
                 catch (Exception ex)
                 {
                     _logger.LogDebug(ex, "Could not write extracted source: {Path}", extractedFullPath);
                     // On a write failure the source is still parsed and indexed under its virtual
                     // path, so the package is not dropped.
-                    vPath = $"{appPath}!{fileName}";
+                    filePath = $"{appPath}!{fileName}";
                 }
             }
             else
             {
-                vPath = $"{appPath}!{fileName}";
+                filePath = $"{appPath}!{fileName}";
             }
 
-            var file = ParseSource(source, vPath, appPath, isExternal: true, manifest);
-            if (file is not null) changedFiles.Add(file);
+            var file = ParseSource(source, filePath, appPath, isExternal: true, manifest);
+            if (file is not null) parsedFiles.Add(file);
         }
 
         if (isChanged)
         {
-            toIndex.AddRange(changedFiles);
+            toIndex.AddRange(parsedFiles);
             newHashesToStore[appPath] = (appHash, manifest.Id);
         }
         else
         {
-            // The list is named for changed files but also holds the parsed files of unchanged
-            // packages, which feed the symbol table only.
-            forSymbols.AddRange(changedFiles);
+            // The parsed files of unchanged packages feed the symbol table only.
+            forSymbols.AddRange(parsedFiles);
         }
     }
 

@@ -66,17 +66,17 @@ public sealed class DryRunIndexer
 
         // ── Symbol table + resolve ────────────────────────────────────────────
 
-        var table    = new SymbolTable();
+        var symbolTable = new SymbolTable();
         // Every file must be registered before the resolver and builder run, so that calls between
         // files and packages can be resolved regardless of source order.
         foreach (var f in allFiles)
-            table.RegisterFile(f);
+            symbolTable.RegisterFile(f);
 
-        var resolver = new SymbolResolver(table);
+        var resolver = new SymbolResolver(symbolTable);
 
         // ── Graph build (no Neo4j) ────────────────────────────────────────────
 
-        var builder = new GraphBuilder(table, resolver);
+        var builder = new GraphBuilder(symbolTable, resolver);
         // The graph is built in memory only; the nodes and edges feed the report and are never
         // sent to Neo4j.
         var (nodes, edges) = builder.Build();
@@ -139,12 +139,12 @@ public sealed class DryRunIndexer
             var alEntries = _packageReader.ReadAlFiles(appPath);
             int count     = 0;
 
-            foreach (var (entryName, source2) in alEntries) {
+            foreach (var (entryName, content) in alEntries) {
                 // The "!" joins the package path and the entry name so each packaged file gets a
                 // distinct path for logs and parse errors, e.g. "Base.app!src/Customer.al"; the
                 // real package path is kept separately in PackagePath.
                 var virtualPath = appPath + "!" + entryName;
-                var file        = ParseSource(source2, virtualPath, appPath, source.IsExternal, manifest);
+                var file        = ParseSource(content, virtualPath, appPath, source.IsExternal, manifest);
                 if (file != null) { files.Add(file); count++; }
             }
 

@@ -80,8 +80,8 @@ public sealed class AlParser
                 obj.PrimaryKeyFields = ParseKeysBlock();
             else if (Check(TokenType.Trigger))
                 obj.Triggers.Add(ParseTrigger());
-            else if (TryParseProcedureOrSkip() is { } prop)
-                obj.Procedures.Add(prop);
+            else if (TryParseProcedureOrSkip() is { } proc)
+                obj.Procedures.Add(proc);
             else
                 SkipProperty();
         }
@@ -107,7 +107,7 @@ public sealed class AlParser
             if (Check(TokenType.Fields)) obj.Fields.AddRange(ParseFieldsBlock());
             else if (Check(TokenType.Keys)) { ParseKeysBlock(); }
             else if (Check(TokenType.Trigger)) obj.Triggers.Add(ParseTrigger());
-            else if (TryParseProcedureOrSkip() is { } prop) obj.Procedures.Add(prop);
+            else if (TryParseProcedureOrSkip() is { } proc) obj.Procedures.Add(proc);
             else SkipProperty();
         }
         obj.EndLine = Current().Line;
@@ -140,9 +140,9 @@ public sealed class AlParser
             {
                 obj.Triggers.Add(ParseTrigger());
             }
-            else if (TryParseProcedureOrSkip() is { } prop)
+            else if (TryParseProcedureOrSkip() is { } proc)
             {
-                obj.Procedures.Add(prop);
+                obj.Procedures.Add(proc);
             }
             else
             {
@@ -187,8 +187,8 @@ public sealed class AlParser
                 obj.Variables.AddRange(ParseVarBlock());
             else if (Check(TokenType.Trigger))
                 obj.Triggers.Add(ParseTrigger());
-            else if (TryParseProcedureOrSkip() is { } prop)
-                obj.Procedures.Add(prop);
+            else if (TryParseProcedureOrSkip() is { } proc)
+                obj.Procedures.Add(proc);
             else
                 SkipProperty();
         }
@@ -218,8 +218,8 @@ public sealed class AlParser
             }
             else if (Check(TokenType.Trigger))
                 obj.Triggers.Add(ParseTrigger());
-            else if (TryParseProcedureOrSkip() is { } prop)
-                obj.Procedures.Add(prop);
+            else if (TryParseProcedureOrSkip() is { } proc)
+                obj.Procedures.Add(proc);
             else
                 SkipProperty();
         }
@@ -241,8 +241,8 @@ public sealed class AlParser
         {
             if (Check(TokenType.Trigger))
                 obj.Triggers.Add(ParseTrigger());
-            else if (TryParseProcedureOrSkip() is { } prop)
-                obj.Procedures.Add(prop);
+            else if (TryParseProcedureOrSkip() is { } proc)
+                obj.Procedures.Add(proc);
             else
                 SkipProperty();
         }
@@ -295,8 +295,8 @@ public sealed class AlParser
         Consume(TokenType.LBrace);
         while (!Check(TokenType.RBrace) && !IsAtEnd())
         {
-            if (TryParseProcedureOrSkip() is { } prop)
-                obj.Procedures.Add(prop);
+            if (TryParseProcedureOrSkip() is { } proc)
+                obj.Procedures.Add(proc);
             else
                 SkipProperty();
         }
