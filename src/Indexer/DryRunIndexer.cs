@@ -15,12 +15,12 @@ namespace BusinessCentralGraphIndexer.Indexer;
 /// </summary>
 public sealed class DryRunIndexer
 {
-    private readonly BusinessCentralGraphIndexer.Configuration.IndexerConfiguration _config;
+    private readonly IndexerConfiguration _config;
     private readonly AppPackageReader                                _packageReader;
     private readonly ILogger<DryRunIndexer>                          _logger;
 
     public DryRunIndexer(
-        BusinessCentralGraphIndexer.Configuration.IndexerConfiguration config,
+        IndexerConfiguration config,
         AppPackageReader packageReader,
         ILogger<DryRunIndexer> logger)
     {
@@ -55,10 +55,10 @@ public sealed class DryRunIndexer
 
             // Kinds not listed here add no files and log nothing.
             switch (source.Kind) {
-                case BusinessCentralGraphIndexer.Configuration.SourceKind.AlFolder:
+                case SourceKind.AlFolder:
                     allFiles.AddRange(ParseAlFolder(source));
                     break;
-                case BusinessCentralGraphIndexer.Configuration.SourceKind.AppPackagesFolder:
+                case SourceKind.AppPackagesFolder:
                     allFiles.AddRange(ParseAppPackages(source));
                     break;
             }
@@ -88,7 +88,7 @@ public sealed class DryRunIndexer
 
     // ── Source parsers ────────────────────────────────────────────────────────
 
-    private List<AlSourceFile> ParseAlFolder(BusinessCentralGraphIndexer.Configuration.SourceEntry source)
+    private List<AlSourceFile> ParseAlFolder(SourceEntry source)
     {
         var files   = new List<AlSourceFile>();
         // A folder may lack app.json; the manifest is then null and files carry no extension
@@ -118,7 +118,7 @@ public sealed class DryRunIndexer
         return files;
     }
 
-    private List<AlSourceFile> ParseAppPackages(BusinessCentralGraphIndexer.Configuration.SourceEntry source)
+    private List<AlSourceFile> ParseAppPackages(SourceEntry source)
     {
         var files = new List<AlSourceFile>();
 
@@ -222,13 +222,12 @@ public sealed class DryRunIndexer
         int totalObjects = files.SelectMany(f => f.Objects).Count();
         int totalProcs   = files.SelectMany(f => f.Objects).SelectMany(o => o.Procedures).Count();
         int totalTriggers = files.SelectMany(f => f.Objects).SelectMany(o => o.Triggers).Count();
-        // Only tables and table extensions contribute fields; the cast lets both branches share
-        // one element type for the switch.
+        // Only tables and table extensions contribute fields.
         int totalFields  = files.SelectMany(f => f.Objects)
             .SelectMany(o => o switch {
-                TableObject t          => (IEnumerable<BusinessCentralGraphIndexer.Parsing.Ast.AlField>)t.Fields,
+                TableObject t          => t.Fields,
                 TableExtensionObject e => e.Fields,
-                _                      => Enumerable.Empty<BusinessCentralGraphIndexer.Parsing.Ast.AlField>()
+                _                      => Enumerable.Empty<AlField>()
             })
             .Count();
         // Counts calls as parsed, before resolution, so calls that resolve to nothing are counted

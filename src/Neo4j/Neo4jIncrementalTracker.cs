@@ -38,10 +38,9 @@ public sealed class Neo4jIncrementalTracker : IIncrementalTracker
             var map = new Dictionary<string, StoredFileInfo>(StringComparer.OrdinalIgnoreCase);
             foreach (var record in records)
             {
-                var rowDict = (IReadOnlyDictionary<string, object?>)record;
-                var path = rowDict["path"].As<string?>();
-                var hash = rowDict["hash"].As<string?>();
-                var extId = rowDict["extensionId"].As<string?>();
+                var path = record["path"].As<string?>();
+                var hash = record["hash"].As<string?>();
+                var extId = record["extensionId"].As<string?>();
                 // Rows without a path are dropped; hash and extensionId are taken as non-null even
                 // when the stored property is missing.
                 if (!string.IsNullOrEmpty(path))

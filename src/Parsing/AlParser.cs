@@ -724,10 +724,9 @@ public sealed class AlParser
     private AlTypeRef ParseTypeRef()
     {
         var typeRef = new AlTypeRef();
-        var nameToken = Current();
         // Takes the current token as the type name whatever it is, so a missing type consumes the
         // next token, such as ')' or ';'.
-        typeRef.TypeName = nameToken.Value;
+        typeRef.TypeName = Current().Value;
         Advance();
 
         // 'Record "Customer"' — quoted sub-type
@@ -868,9 +867,8 @@ public sealed class AlParser
     {
         if (Check(TokenType.IntegerLiteral))
         {
-            var tok = Current();
             // A number that does not fit in an int gives 0, the same value as a missing ID.
-            _ = int.TryParse(tok.Value, out int val);
+            _ = int.TryParse(Current().Value, out int val);
             Advance();
             return val;
         }
@@ -924,8 +922,7 @@ public sealed class AlParser
     {
         if (Check(TokenType.IntegerLiteral))
         {
-            var tok = Current();
-            _ = int.TryParse(tok.Value, out int v);
+            _ = int.TryParse(Current().Value, out int v);
             Advance();
             return v;
         }

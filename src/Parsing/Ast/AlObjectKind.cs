@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace BusinessCentralGraphIndexer.Parsing.Ast;
 
 /// <summary>The kind of AL object (Table, Page, Codeunit, etc.).</summary>

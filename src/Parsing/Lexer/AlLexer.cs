@@ -29,8 +29,7 @@ public sealed class AlLexer
             SkipWhitespaceAndComments();
             // The Eof token carries the position reached after trailing whitespace and comments.
             if (_pos >= _source.Length) { tokens.Add(new Token(TokenType.Eof, string.Empty, _line, _column)); break; }
-            var tok = ReadNextToken();
-            tokens.Add(tok);
+            tokens.Add(ReadNextToken());
         }
         return tokens;
     }
