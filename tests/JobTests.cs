@@ -39,7 +39,7 @@ public sealed class JobTests
         Assert.Contains("Codeunit:50114:Bonus Subscriber:P:HandleCalc -> Codeunit:50113:Bonus Calc:P:OnAfterCalculate", await h.EdgesAsync("SUBSCRIBES_TO"));
         foreach (var type in new[] { "BELONGS_TO", "HAS_FIELD", "HAS_PROCEDURE", "HAS_TRIGGER", "USES_CODEUNIT", "USES_PAGE", "PUBLISHES" })
             Assert.NotEmpty(await h.EdgesAsync(type));
-        var standIn = File.ReadAllText(Path.Combine(Path.GetTempPath(), "neo4j-standin", new Uri(h.Config.Neo4j.Uri).Host + "_7687.json"));
+        var standIn = File.ReadAllText(h.StandInFile);
         Assert.Contains("IndexedFile.filePath", standIn);
     }
 
@@ -118,7 +118,7 @@ public sealed class JobTests
         Assert.Contains("  HandleCalc → Codeunit::Bonus Calc.OnAfterCalculate", log.Lines);
         Assert.Contains("EVENT PUBLISHERS (1)", log.Lines);
         Assert.Contains("  OnAfterCalculate", log.Lines);
-        Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "neo4j-standin", new Uri(h.Config.Neo4j.Uri).Host + "_7687.json")));
+        Assert.False(File.Exists(h.StandInFile));
     }
 
     [Fact]

@@ -34,13 +34,10 @@ public sealed class Harness : IDisposable
 
     public Harness() => Config.Neo4j = new Neo4jConfiguration { Uri = $"bolt://{_host}:7687", Username = "neo4j", Password = "x" };
 
-    public string Write(string relativePath, string text)
-    {
-        var path = Path.Combine(Root, relativePath);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, text);
-        return path;
-    }
+    /// <summary>The file where the stand-in keeps this harness's graph.</summary>
+    public string StandInFile => Path.Combine(Path.GetTempPath(), "neo4j-standin", $"{_host}_7687.json");
+
+    public string Write(string relativePath, string text) => WriteBytes(relativePath, Encoding.UTF8.GetBytes(text));
 
     public string WriteBytes(string relativePath, byte[] data)
     {
@@ -89,7 +86,7 @@ public sealed class Harness : IDisposable
         foreach (var file in Directory.EnumerateFiles(Root, "*", SearchOption.AllDirectories))
             File.SetAttributes(file, FileAttributes.Normal);
         Directory.Delete(Root, recursive: true);
-        File.Delete(Path.Combine(Path.GetTempPath(), "neo4j-standin", $"{_host}_7687.json"));
+        File.Delete(StandInFile);
     }
 }
 
